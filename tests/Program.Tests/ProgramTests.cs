@@ -1,0 +1,93 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using Xunit;
+
+namespace Program.Tests
+{
+    public class TestFilter : VLF.Filter { }
+    public class TestCommand : VLF.InternalTypes.ICommandHandlerBase { }
+    public class TestRelationship : VLF.RelationshipHandler { }
+
+    public class ProgramTests
+    {
+        static readonly string ProgramFolder = AppDomain.CurrentDomain.BaseDirectory;
+        static readonly string TestLibrary = Path.Combine(ProgramFolder, "Program.Tests.dll");
+
+        // Starts Program.exe as its caller does and returns the working folder it wrote into.
+        static string Run(string kind, params string[] libraries)
+        {
+            string wd = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(wd);
+            if (libraries.Length > 0)
+                File.WriteAllLines(Path.Combine(wd, "run#paths.txt"), libraries);
+            ProcessStartInfo start = new ProcessStartInfo("mono",
+                "\"" + Path.Combine(ProgramFolder, "Program.exe") + "\" " + kind + " \"" + wd
+                + "\" run paths.txt result.txt error.txt failures.txt");
+            start.UseShellExecute = false;
+            start.WorkingDirectory = Path.GetTempPath();
+            using (Process process = Process.Start(start))
+                process.WaitForExit();
+            return wd;
+        }
+
+        static string Read(string wd, string name)
+        {
+            return File.ReadAllText(Path.Combine(wd, "run#" + name));
+        }
+
+        [Theory]
+        [InlineData("FILTER", "Program.Tests.TestFilter")]
+        [InlineData("COMMAND", "Program.Tests.TestCommand")]
+        [InlineData("RELATIONSHIP", "Program.Tests.TestRelationship")]
+        public void EachKindListsExactlyItsTypes(string kind, string type)
+        {
+            string wd = Run(kind, TestLibrary);
+            Assert.Equal(new[] { type, "Program.Tests.dll" }, File.ReadAllLines(Path.Combine(wd, "run#result.txt")));
+            Assert.Equal("", Read(wd, "failures.txt"));
+        }
+
+        [Fact]
+        public void FailedLibraryIsListedAndOthersStillLoad()
+        {
+            string missing = Path.Combine(ProgramFolder, "Missing.dll");
+            string wd = Run("FILTER", missing, "  ", TestLibrary);
+            Assert.Equal(missing + Environment.NewLine, Read(wd, "failures.txt"));
+            Assert.Contains("Program.Tests.TestFilter", Read(wd, "result.txt"));
+        }
+
+        [Fact]
+        public void RelativeLibraryPathIsTakenFromProgramFolder()
+        {
+            string wd = Run("FILTER", "Program.Tests.dll");
+            Assert.Contains("Program.Tests.TestFilter", Read(wd, "result.txt"));
+        }
+
+        [Fact]
+        public void FailedRunWritesMessageToErrorFileOnly()
+        {
+            string wd = Run("FILTER");
+            Assert.Contains("run#paths.txt", Read(wd, "error.txt"));
+            Assert.False(File.Exists(Path.Combine(wd, "run#result.txt")));
+        }
+
+        [Fact]
+        public void UnknownKindWritesNoFile()
+        {
+            string wd = Run("OTHER", TestLibrary);
+            Assert.Single(Directory.GetFiles(wd));
+        }
+
+        [Fact]
+        public void AssemblyResolveServesEmbeddedVlf()
+        {
+            MethodInfo resolve = Assembly.LoadFrom(Path.Combine(ProgramFolder, "Program.exe"))
+                .GetType("Program").GetMethod("CurrentDomain_AssemblyResolve", BindingFlags.NonPublic | BindingFlags.Static);
+            Assembly vlf = (Assembly)resolve.Invoke(null, new object[] { null,
+                new ResolveEventArgs("VLF, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null") });
+            Assert.NotNull(vlf.GetType("VLF.Filter"));
+            Assert.Null(resolve.Invoke(null, new object[] { null, new ResolveEventArgs("Other, Version=1.0.0.0") }));
+        }
+    }
+}
