@@ -2,6 +2,11 @@ using System;
 
 internal static class Program
 {
+    // Each embedded library is loaded once; later requests get the same copy, so plug-in types
+    // and Program's own references share one set of VLF types.
+    private static readonly System.Collections.Generic.Dictionary<string, System.Reflection.Assembly>
+        loadedAssemblies = new System.Collections.Generic.Dictionary<string, System.Reflection.Assembly>();
+
     private static System.Reflection.Assembly
         CurrentDomain_AssemblyResolve(object sender, System.ResolveEventArgs args)
     {
@@ -35,7 +40,8 @@ internal static class Program
                             .Trim()
                             .ToLowerInvariant();
 
-                    if (resourceName == generatedResourceName)
+                    if (resourceName == generatedResourceName
+                        && !loadedAssemblies.TryGetValue(resource, out matchingAssembly))
                     {
                         using (System.IO.Stream manifestStream = thisAssembly.GetManifestResourceStream(resource))
                         {
@@ -44,6 +50,7 @@ internal static class Program
                             // stream.
                             manifestStream.Read(embeddedDll, 0, embeddedDll.Length);
                             matchingAssembly = System.Reflection.Assembly.Load(embeddedDll);
+                            loadedAssemblies.Add(resource, matchingAssembly);
                         }
                     }
                 }

@@ -87,6 +87,8 @@ namespace Program.Tests
             Assembly vlf = (Assembly)resolve.Invoke(null, new object[] { null,
                 new ResolveEventArgs("VLF, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null") });
             Assert.NotNull(vlf.GetType("VLF.Filter"));
+            Assert.Same(vlf, resolve.Invoke(null, new object[] { null,
+                new ResolveEventArgs("VLF, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null") }));
             Assert.Null(resolve.Invoke(null, new object[] { null, new ResolveEventArgs("Other, Version=1.0.0.0") }));
         }
     }
