@@ -83,19 +83,19 @@ internal static class Program
 
             int index = 1;
             string kind = args[index++];
-            string wd = args[index++];
+            string workingDirectory = args[index++];
             // The fourth argument plus "#" is a prefix for every file name, not a directory, so
             // "run" and "paths.txt" give "run#paths.txt" inside the working directory.
-            string rd = args[index++] + "#";
-            string assemblyPathsFileFullName = rd + args[index++];
-            string resultFileFullName = rd + args[index++];
-            string errorFileFullName = rd + args[index++];
-            string assemblyFailuresFileFullName = rd + args[index++];
+            string fileNamePrefix = args[index++] + "#";
+            string assemblyPathsFileFullName = fileNamePrefix + args[index++];
+            string resultFileFullName = fileNamePrefix + args[index++];
+            string errorFileFullName = fileNamePrefix + args[index++];
+            string assemblyFailuresFileFullName = fileNamePrefix + args[index++];
 
-            assemblyPathsFileFullName = System.IO.Path.Combine(wd, assemblyPathsFileFullName);
-            resultFileFullName = System.IO.Path.Combine(wd, resultFileFullName);
-            errorFileFullName = System.IO.Path.Combine(wd, errorFileFullName);
-            assemblyFailuresFileFullName = System.IO.Path.Combine(wd, assemblyFailuresFileFullName);
+            assemblyPathsFileFullName = System.IO.Path.Combine(workingDirectory, assemblyPathsFileFullName);
+            resultFileFullName = System.IO.Path.Combine(workingDirectory, resultFileFullName);
+            errorFileFullName = System.IO.Path.Combine(workingDirectory, errorFileFullName);
+            assemblyFailuresFileFullName = System.IO.Path.Combine(workingDirectory, assemblyFailuresFileFullName);
 
             try
             {

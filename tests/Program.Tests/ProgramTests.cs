@@ -18,23 +18,23 @@ namespace Program.Tests
         // Starts Program.exe as its caller does and returns the working folder it wrote into.
         static string Run(string kind, params string[] libraries)
         {
-            string wd = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(wd);
+            string workingDirectory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(workingDirectory);
             if (libraries.Length > 0)
-                File.WriteAllLines(Path.Combine(wd, "run#paths.txt"), libraries);
+                File.WriteAllLines(Path.Combine(workingDirectory, "run#paths.txt"), libraries);
             ProcessStartInfo start = new ProcessStartInfo("mono",
-                "\"" + Path.Combine(ProgramFolder, "Program.exe") + "\" " + kind + " \"" + wd
+                "\"" + Path.Combine(ProgramFolder, "Program.exe") + "\" " + kind + " \"" + workingDirectory
                 + "\" run paths.txt result.txt error.txt failures.txt");
             start.UseShellExecute = false;
             start.WorkingDirectory = Path.GetTempPath();
             using (Process process = Process.Start(start))
                 process.WaitForExit();
-            return wd;
+            return workingDirectory;
         }
 
-        static string Read(string wd, string name)
+        static string Read(string workingDirectory, string name)
         {
-            return File.ReadAllText(Path.Combine(wd, "run#" + name));
+            return File.ReadAllText(Path.Combine(workingDirectory, "run#" + name));
         }
 
         [Theory]
@@ -43,40 +43,40 @@ namespace Program.Tests
         [InlineData("RELATIONSHIP", "Program.Tests.TestRelationship")]
         public void EachKindListsExactlyItsTypes(string kind, string type)
         {
-            string wd = Run(kind, TestLibrary);
-            Assert.Equal(new[] { type, "Program.Tests.dll" }, File.ReadAllLines(Path.Combine(wd, "run#result.txt")));
-            Assert.Equal("", Read(wd, "failures.txt"));
+            string workingDirectory = Run(kind, TestLibrary);
+            Assert.Equal(new[] { type, "Program.Tests.dll" }, File.ReadAllLines(Path.Combine(workingDirectory, "run#result.txt")));
+            Assert.Equal("", Read(workingDirectory, "failures.txt"));
         }
 
         [Fact]
         public void FailedLibraryIsListedAndOthersStillLoad()
         {
             string missing = Path.Combine(ProgramFolder, "Missing.dll");
-            string wd = Run("FILTER", missing, "  ", TestLibrary);
-            Assert.Equal(missing + Environment.NewLine, Read(wd, "failures.txt"));
-            Assert.Contains("Program.Tests.TestFilter", Read(wd, "result.txt"));
+            string workingDirectory = Run("FILTER", missing, "  ", TestLibrary);
+            Assert.Equal(missing + Environment.NewLine, Read(workingDirectory, "failures.txt"));
+            Assert.Contains("Program.Tests.TestFilter", Read(workingDirectory, "result.txt"));
         }
 
         [Fact]
         public void RelativeLibraryPathIsTakenFromProgramFolder()
         {
-            string wd = Run("FILTER", "Program.Tests.dll");
-            Assert.Contains("Program.Tests.TestFilter", Read(wd, "result.txt"));
+            string workingDirectory = Run("FILTER", "Program.Tests.dll");
+            Assert.Contains("Program.Tests.TestFilter", Read(workingDirectory, "result.txt"));
         }
 
         [Fact]
         public void FailedRunWritesMessageToErrorFileOnly()
         {
-            string wd = Run("FILTER");
-            Assert.Contains("run#paths.txt", Read(wd, "error.txt"));
-            Assert.False(File.Exists(Path.Combine(wd, "run#result.txt")));
+            string workingDirectory = Run("FILTER");
+            Assert.Contains("run#paths.txt", Read(workingDirectory, "error.txt"));
+            Assert.False(File.Exists(Path.Combine(workingDirectory, "run#result.txt")));
         }
 
         [Fact]
         public void UnknownKindWritesNoFile()
         {
-            string wd = Run("OTHER", TestLibrary);
-            Assert.Single(Directory.GetFiles(wd));
+            string workingDirectory = Run("OTHER", TestLibrary);
+            Assert.Single(Directory.GetFiles(workingDirectory));
         }
 
         [Fact]
